@@ -1,4 +1,3 @@
-using Lanrora.BaseClassLibrary.Registry;
 using Lanrora.Install;
 
 namespace Lanrora.Install

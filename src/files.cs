@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Win32;
-using Lanrora.DB;
+using Lanrora.Logger;
 
 namespace Lanrora.Install
 {
