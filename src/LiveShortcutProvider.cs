@@ -111,9 +111,8 @@ namespace Lanrora.Install
             IEnumerable<string> shortcutFiles = GetShortcutFiles(parentFolder, searchOption);
             foreach (string file in shortcutFiles)
             {
-                // Ordinal match, so ".LNK" in upper case is skipped even though the file search
-                // itself matches it.
-                if (!file.EndsWith(".lnk", StringComparison.Ordinal))
+                // Any case, as the file search itself matches ".LNK" too.
+                if (!file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 // Path.Combine returns the second argument when it is already absolute, which is

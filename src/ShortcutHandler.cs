@@ -34,8 +34,8 @@ namespace Lanrora.Install
                 {
                     Tracer.Install.Error(x, "Exception in opening shortcut {0}", pathOfShortcut);
 
-                    // Not proper if corresponding icon file is missing.
-                    return File.Exists(pathOfIco);
+                    // Not proper, whatever the icon file: recreate.
+                    return false;
                 }
             }
             else

@@ -260,13 +260,11 @@ namespace Lanrora.Install
                     return comparer(x, y);
                 }
                 /// <summary>
-                /// Uses the element's own hash, so the lambda may only call elements equal if their
-                /// default hash codes match. Otherwise Distinct never compares them and keeps both.
-                /// Null hashes to 0.
+                /// One hash for every element, so Distinct hands each pair to the lambda.
                 /// </summary>
                 public int GetHashCode(T obj)
                 {
-                    return obj != null ? obj.GetHashCode() : 0;
+                    return 0;
                 }
             }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Lanrora.Install.Extensions;
 using Xunit;
 
 namespace Lanrora.Install.Tests
@@ -46,6 +47,15 @@ namespace Lanrora.Install.Tests
                 foreach (string file in list)
                     list.Add(file);
             });
+        }
+
+        [Fact]
+        public void DistinctTestsEqualityWithTheLambdaAlone()
+        {
+            string[] names = { "App.lnk", "app.LNK", "Other.lnk" };
+
+            Assert.Equal(new[] { "App.lnk", "Other.lnk" },
+                names.Distinct((a, b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase)));
         }
 
         [Theory]

@@ -61,10 +61,12 @@ namespace Lanrora.Install.Tests
             File.WriteAllText(temp["app.exe"], "");
             Fixtures.MakeShortcut(temp["app.lnk"], temp["app.exe"], "", temp["app.exe"]);
             Fixtures.MakeShortcut(temp["gone.lnk"], temp["gone.exe"], "", temp["app.exe"]);
+            File.WriteAllText(temp["broken.lnk"], "not a shortcut");
 
             Assert.True(ShortcutHandler.CheckShortcutIsProper(temp["app.lnk"], temp["app.ico"], true));
             Assert.False(ShortcutHandler.CheckShortcutIsProper(temp["missing.lnk"], temp["app.exe"], true));
             Assert.False(ShortcutHandler.CheckShortcutIsProper(temp["gone.lnk"], temp["app.exe"], true));
+            Assert.False(ShortcutHandler.CheckShortcutIsProper(temp["broken.lnk"], temp["app.exe"], true));
         }
 
         [Fact]
