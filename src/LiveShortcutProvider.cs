@@ -108,8 +108,7 @@ namespace Lanrora.Install
         /// </summary>
         public IEnumerable<IShortcut> GetShortcuts(string parentFolder, SearchOption searchOption)
         {
-            IEnumerable<string> shortcutFiles = GetShortcutFiles(parentFolder, searchOption);
-            foreach (string file in shortcutFiles)
+            foreach (string file in GetShortcutFiles(parentFolder, searchOption))
             {
                 // Any case, as the file search itself matches ".LNK" too.
                 if (!file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase))

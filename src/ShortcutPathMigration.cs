@@ -169,12 +169,11 @@ namespace Lanrora.Install
 		public static ShortcutRepairResult RepairCurrentUser(string oldPrefix, string newPrefix)
 		{
 			string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-			ShortcutRepairResult total =
+			return
 				RepairFolder(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), oldPrefix, newPrefix)
 				+ RepairFolder(Environment.GetFolderPath(Environment.SpecialFolder.Programs), oldPrefix, newPrefix)
 				// Quick Launch pinned items; skipped where the folder does not exist.
 				+ RepairFolder(Path.Combine(appData, @"Microsoft\Internet Explorer\Quick Launch\User Pinned"), oldPrefix, newPrefix);
-			return total;
 		}
 
 		/// <summary>

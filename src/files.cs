@@ -133,7 +133,7 @@ namespace Lanrora.Install
 
         void IDisposable.Dispose()
         {
-            ((IDisposable)internalKey).Dispose();
+            internalKey.Dispose();
         }
 
         public void Close()
