@@ -1,5 +1,3 @@
-using Lanrora.Install;
-
 namespace Lanrora.Install
 {
     /// <summary>

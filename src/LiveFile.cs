@@ -1,5 +1,4 @@
 using System.IO;
-using Lanrora.Install;
 
 namespace Lanrora.Install
 {

@@ -4,8 +4,6 @@ using System.IO;
 using System.Text;
 using Lanrora.Logger;
 using Lanrora.Install.WinAPI;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 
 namespace Lanrora.Install
 {
