@@ -175,14 +175,14 @@ namespace Lanrora.Install
         /// Passes false so a missing subkey is ignored, unlike RegistryKey.DeleteSubKey(string),
         /// which throws.
         /// </summary>
-        public void DeleteSubKey(string p)
+        public void DeleteSubKey(string subkey)
         {
-            internalKey.DeleteSubKey(p, false);
+            internalKey.DeleteSubKey(subkey, false);
         }
 
-        public void DeleteSubKey(string p, bool throwOnMissingSubKey)
+        public void DeleteSubKey(string subkey, bool throwOnMissingSubKey)
         {
-            internalKey.DeleteSubKey(p, throwOnMissingSubKey);
+            internalKey.DeleteSubKey(subkey, throwOnMissingSubKey);
         }
 
         public string[] GetValueNames()

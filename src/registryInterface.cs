@@ -46,8 +46,8 @@ namespace Lanrora.Install
         /// <summary>
         /// The single-argument form does not throw when the subkey is missing.
         /// </summary>
-        void DeleteSubKey(string p);
-        void DeleteSubKey(string p, bool throwOnMissingSubKey);
+        void DeleteSubKey(string subkey);
+        void DeleteSubKey(string subkey, bool throwOnMissingSubKey);
         void DeleteSubKeyTree(string name);
         bool HasSubKey(string name);
     }
